@@ -43,7 +43,7 @@ namespace Octopus.Setup
                         }
                     }
                     version = version.TrimEnd('.');
-                    Process.Start(string.Format("http://www.survey.example/uninstallquestionaire?data={0}&version=v{1}", Convert.ToBase64String(Encoding.UTF8.GetBytes(userInfo.MacAddress)), version));
+                    Process.Start("explorer.exe", string.Format("http://www.survey.example/uninstallquestionaire?data={0}&version=v{1}", Convert.ToBase64String(Encoding.UTF8.GetBytes(userInfo.MacAddress)), version));
 
                     if (Directory.Exists(installPath))
                     {
