@@ -95,7 +95,7 @@ namespace Octopus.Setup
                 //设置扩展信息
                 if (Registry.ClassesRoot.OpenSubKey(extendKind) == null)
                 {
-                    Registry.ClassesRoot.CreateSubKey(extendKind);
+                    Registry.ClassesRoot.CreateSubKey(extendKind).Close();
                 }
                 RegistryKey otd = Registry.ClassesRoot.CreateSubKey(extendKind);
 
@@ -104,6 +104,7 @@ namespace Octopus.Setup
 
                 string iconPath = Path.Combine(installPath, "app.ico");
                 Registry.ClassesRoot.OpenSubKey(extendKind, true).CreateSubKey(icon).SetValue("", String.Format("{0},0", iconPath));
+                otd.Close();
 
                 RegistryKey rKey = Registry.ClassesRoot.CreateSubKey(extendName);
                 rKey.SetValue("", "OTD");
