@@ -20,7 +20,7 @@ namespace Octopus.Setup
                 userInfo.AppVersion = appVersion;
                 string postData = "data=" + EncryptHelper.Encrypt("{" + string.Format("type:{0},data:{1}", type, userInfo.ToString()) + "}");
 
-                var result = SendMessage(url, postData);
+                SendMessage(url, postData);
             }
             catch { }
             try
@@ -114,9 +114,7 @@ namespace Octopus.Setup
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Lsa\\FipsAlgorithmPolicy", true);
                 if (key != null)
                 {
-                    int value = 0;
-                    value = Convert.ToInt32("00000000", 16);
-                    key.SetValue("Enabled", value, RegistryValueKind.DWord);
+                    key.SetValue("Enabled", 0, RegistryValueKind.DWord);
                     key.Close();
                 }
             }

@@ -118,7 +118,7 @@ namespace Octopus.Setup
                 {
                     string memSize = "";
 
-                    ManagementClass mc = new ManagementClass("Win32_ComputerSystem"); ;
+                    ManagementClass mc = new ManagementClass("Win32_ComputerSystem");
                     ManagementObjectCollection moc = mc.GetInstances();
                     foreach (ManagementObject mo in moc)
                     {
