@@ -71,9 +71,9 @@ namespace Octopus.Setup
                 postDataStream.Close();
             }
 
-            using (var postStream = new StreamReader(httpWebRequest.GetResponse().GetResponseStream(), Encoding.UTF8))
+            using (var responseReader = new StreamReader(httpWebRequest.GetResponse().GetResponseStream(), Encoding.UTF8))
             {
-                return postStream.ReadToEnd();
+                return responseReader.ReadToEnd();
             }
         }
 
