@@ -107,7 +107,7 @@ namespace Octopus.Setup
                 otd.Close();
 
                 RegistryKey rKey = Registry.ClassesRoot.CreateSubKey(extendName);
-                rKey.SetValue("", "OTD");
+                rKey.SetValue("", extendKind);
                 rKey.Close();
 
                 //添加sha1相关信息
